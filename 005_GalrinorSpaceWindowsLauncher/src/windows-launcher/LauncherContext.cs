@@ -55,6 +55,10 @@ namespace Galrinor.Space.WindowsLauncher {
                     : null;
         }
 
+        internal LauncherState State {
+            get { return state; }
+        }
+
         public LauncherStrings Strings {
             get { return strings; }
         }
@@ -90,7 +94,7 @@ namespace Galrinor.Space.WindowsLauncher {
         private bool IsSystemInstallation {
             get {
                 string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string commonRoot = Path.Combine(commonData, "Galrinor\\Galrinor Launcher");
+                string commonRoot = Path.Combine(commonData, "Galrinor CN\\Galrinor CN Launcher");
                 return WindowsSystemNsisUpdate.IsSystemInstallation(
                     Path.GetDirectoryName(stableStatePath),
                     commonRoot,
@@ -114,7 +118,7 @@ namespace Galrinor.Space.WindowsLauncher {
             get {
                 string stableRoot = Path.GetDirectoryName(stableStatePath);
                 string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string commonRoot = Path.Combine(commonData, "Galrinor\\Galrinor Launcher");
+                string commonRoot = Path.Combine(commonData, "Galrinor CN\\Galrinor CN Launcher");
                 if (!WindowsSystemNsisUpdate.SamePath(stableRoot, commonRoot)) {
                     return false;
                 }
@@ -152,9 +156,9 @@ namespace Galrinor.Space.WindowsLauncher {
             string appDir = AppDomain.CurrentDomain.BaseDirectory;
             string stablePath = Path.Combine(appDir, "install.ini");
             string localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string localRoot = Path.Combine(localData, "Galrinor\\Galrinor Launcher");
+            string localRoot = Path.Combine(localData, "Galrinor CN\\Galrinor CN Launcher");
             string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string commonRoot = Path.Combine(commonData, "Galrinor\\Galrinor Launcher");
+            string commonRoot = Path.Combine(commonData, "Galrinor CN\\Galrinor CN Launcher");
             Dictionary<string, string> stable = WindowsSystemNsisUpdate.Read(stablePath);
             string userState = WindowsSystemNsisUpdate.ResolveUserStatePath(
                 localRoot,

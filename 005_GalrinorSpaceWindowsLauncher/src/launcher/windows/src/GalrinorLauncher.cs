@@ -33,7 +33,7 @@ namespace Galrinor.Space.WindowsLauncher {
             catch (Exception) { } }
         internal static bool Flush(int timeoutMilliseconds) { return Writer.Flush(timeoutMilliseconds); }
         private static void Append(string line) { try {
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrinor\\Galrinor Launcher");
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galrinor CN\\Galrinor CN Launcher");
             Directory.CreateDirectory(root);
             for (DirectoryInfo directory = new DirectoryInfo(root); directory != null; directory = directory.Parent) if ((directory.Attributes & FileAttributes.ReparsePoint) != 0) return;
             string path = Path.Combine(root, "launcher-diagnostics.log"), old = Path.Combine(root, "launcher-diagnostics.previous.log");
