@@ -78,6 +78,7 @@ namespace Galrinor.Space.WindowsInstaller
     internal enum GalrinorInstallScope
     {
         User = 0,
+        CurrentUser = User,
         System = 1
     }
 
@@ -155,6 +156,17 @@ namespace Galrinor.Space.WindowsInstaller
         bool IsConnector { get; }
         void RequestExit(bool force);
         void WaitForExit(int milliseconds);
+    }
+
+    internal interface IApplicationStopProcess
+    {
+        int Id { get; }
+        long? StartedAtUtcTicks { get; }
+        bool IsConnector { get; }
+        bool HasExited { get; }
+        void Kill();
+        bool CloseMainWindow();
+        bool WaitForExit(int milliseconds);
     }
 
     internal interface ISystemUpdateProcessEnvironment

@@ -385,7 +385,7 @@ namespace Galrinor.Space.WindowsInstaller
             {
                 throw Failure("replacementApplicationRunning");
             }
-            if (ApplicationProcessManager.Stop(targetDirectory, close: true) == 2)
+            if (ApplicationProcessManager.Stop(targetDirectory, force: true) == 2)
             {
                 throw Failure("replacementApplicationRunning");
             }

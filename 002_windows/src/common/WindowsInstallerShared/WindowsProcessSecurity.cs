@@ -37,12 +37,12 @@ namespace Galrinor.Space.WindowsInstaller
         /// </summary>
         public static bool IsElevationCompatibleWithInteractiveUser()
         {
-            if (!IsCurrentProcessElevated())
-            {
-                return true;
-            }
             try
             {
+                if (!IsCurrentProcessElevated())
+                {
+                    return true;
+                }
                 using (Process shell = FindInteractiveShellProcess())
                 {
                     if (shell == null)

@@ -39,7 +39,7 @@ namespace Galrinor.Space.WindowsInstaller
                 throw IdentityFailure();
             }
 
-            string modeArgument = registration.Scope == GalrinorInstallScope.CurrentUser
+            string modeArgument = registration.Scope == IdeInstallScope.User
                 ? "/currentuser"
                 : "/allusers";
             string uninstallerPath = WindowsIdeIdentity.NormalizePath(

@@ -40,7 +40,7 @@ namespace Galrinor.Space.WindowsInstaller
             return rootDirectories;
         }
 
-        public void RecordStage(string stage, InstallerManifest manifest, IdeInstallScope? scope, int? errorCode, string digestPrefix)
+        public void RecordStage(string stage, InstallerManifest manifest, IdeInstallScope? scope, int? errorCode = null, string digestPrefix = null)
         {
             var payload = new System.Collections.Generic.Dictionary<string, object>();
             payload["schemaVersion"] = 1;

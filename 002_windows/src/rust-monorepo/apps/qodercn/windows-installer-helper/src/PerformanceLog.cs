@@ -123,7 +123,7 @@ namespace Galrinor.Space.WindowsInstaller
             string stage,
             string context,
             string outcome,
-            long? nativeCode,
+            long? nativeCode = null,
             int? processId = null,
             long? processStartedAtUtcTicks = null)
         {
@@ -429,12 +429,12 @@ namespace Galrinor.Space.WindowsInstaller
 
         public void Complete(
             string outcome,
-            int? result,
-            long? nativeCode,
-            long? bytes,
-            int? files,
-            int? directories,
-            int? attempts)
+            int? result = null,
+            long? nativeCode = null,
+            long? bytes = null,
+            int? files = null,
+            int? directories = null,
+            int? attempts = null)
         {
             if (completed)
             {
