@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -103,50 +102,8 @@ namespace Galrinor.Tests {
         private static Button Button(Form form, int index) { return form.Controls.OfType<Button>().ElementAt(index); }
         private static string[] Events() { return File.ReadAllLines(EventsLog).Select(line => line.Split('\t')[1].Substring("event=".Length)).ToArray(); }
 
-        // Plays the steps on the window, one after another, while `run` shows it. Every window of the
-        // run shares one UI thread: the helper shows one window a process.
         private static void Drive(Func<int> run, params Func<InstallerFeedbackForm, bool>[] steps) {
-            var pending = new Queue<Func<InstallerFeedbackForm, bool>>(steps);
-            Exception failure = null;
-            UiThread.Invoke(() => {
-                var watch = Stopwatch.StartNew();
-                using (var timer = new System.Windows.Forms.Timer { Interval = 100 }) {
-                    timer.Tick += delegate {
-                        var form = Application.OpenForms.OfType<InstallerFeedbackForm>().FirstOrDefault();
-                        try {
-                            if (watch.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("feedback window");
-                            if (form != null && pending.Count > 0 && pending.Peek()(form)) pending.Dequeue();
-                        } catch (Exception error) {
-                            failure = failure ?? error;
-                            pending.Clear();
-                            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) open.Close();
-                        }
-                    };
-                    timer.Start();
-                    Assert.Equal(0, run());
-                }
-            });
-            if (failure != null) throw failure;
-            Assert.Empty(pending);
-        }
-
-        private static class UiThread {
-            private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
-
-            static UiThread() {
-                var thread = new Thread(() => { foreach (Action action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-            }
-
-            public static void Invoke(Action action) {
-                Exception failure = null;
-                using (var done = new ManualResetEventSlim()) {
-                    Work.Add(() => { try { action(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
-                    done.Wait();
-                }
-                if (failure != null) throw failure;
-            }
+            Assert.Equal(0, WindowDriver.Drive(run, steps));
         }
     }
 

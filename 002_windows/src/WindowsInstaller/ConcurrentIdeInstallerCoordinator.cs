@@ -1,0 +1,119 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Galrinor.Space.WindowsInstaller
+{
+    /// <summary>
+    /// 另一个 IDE 安装器（Inno SetupMutex）运行时先等待它结束，再重新检测迁移目标。
+    /// </summary>
+    internal sealed class ConcurrentIdeInstallerCoordinator
+    {
+        private const int PollMilliseconds = 500;
+        private static readonly TimeSpan WaitLimit = TimeSpan.FromMinutes(5);
+        private readonly string ideDetectionDirectory;
+        private readonly InstallerManifest manifest;
+        private readonly InstallerTransaction transaction;
+        private readonly MigrationCallbacks callbacks;
+        private readonly WindowsIdeDetector detector;
+
+        public ConcurrentIdeInstallerCoordinator(string ideDetectionDirectory, InstallerManifest manifest,
+            InstallerTransaction transaction, MigrationCallbacks callbacks, WindowsIdeDetector detector)
+        {
+            this.ideDetectionDirectory = ideDetectionDirectory;
+            this.manifest = manifest;
+            this.transaction = transaction;
+            this.callbacks = callbacks;
+            this.detector = detector;
+        }
+
+        public MigrationOperationResult WaitAndRefresh(ref IdeDetectionResult currentState, string stageId)
+        {
+            IdeInstallScope? scope = currentState.Registration == null ? (IdeInstallScope?)null : currentState.Registration.Scope;
+            if (WaitForRunningInstaller(scope, stageId) == RunningIdeInstallerWaitResult.TimedOut)
+            {
+                transaction.RecordStage("blocked", manifest, scope, 20, stageId);
+                return new MigrationOperationResult(20, "ideInstallerRunning");
+            }
+            currentState = detector.Detect(ideDetectionDirectory);
+            scope = currentState.Registration == null ? (IdeInstallScope?)null : currentState.Registration.Scope;
+            if (currentState.State == IdeDetectionState.NoIde || currentState.State == IdeDetectionState.IdeReady)
+            {
+                transaction.RecordStage("completed", manifest, scope, null, stageId);
+                return new MigrationOperationResult(0, "completing");
+            }
+            if (currentState.State == IdeDetectionState.IdeMigrationRequired)
+            {
+                return null;
+            }
+            MigrationOperationResult blocked =
+                currentState.State == IdeDetectionState.AmbiguousIde || currentState.State == IdeDetectionState.ScopeConflict
+                    ? new MigrationOperationResult(20, "ambiguousIde")
+                    : currentState.State == IdeDetectionState.ArchitectureUnsupported
+                        ? new MigrationOperationResult(27, "architectureUnsupported")
+                        : currentState.State == IdeDetectionState.TargetOccupied
+                            ? new MigrationOperationResult(21, "targetOccupied")
+                            : new MigrationOperationResult(21, "identityInvalid");
+            transaction.RecordStage("blocked", manifest, scope, blocked.ExitCode, stageId);
+            return blocked;
+        }
+
+        public static bool IsSameMigrationTarget(IdeRegistration expected, IdeRegistration current)
+        {
+            return expected != null && current != null && expected.Scope == current.Scope && expected.Hive == current.Hive &&
+                string.Equals(expected.AppId, current.AppId, StringComparison.OrdinalIgnoreCase) &&
+                expected.Architecture == current.Architecture &&
+                string.Equals(expected.InstallLocation, current.InstallLocation, StringComparison.OrdinalIgnoreCase) &&
+                expected.Layout == IdeLayout.Legacy && current.Layout == IdeLayout.Legacy;
+        }
+
+        private RunningIdeInstallerWaitResult WaitForRunningInstaller(IdeInstallScope? scope, string stageId)
+        {
+            if (!IsIdeInstallerRunning())
+            {
+                return RunningIdeInstallerWaitResult.NotFound;
+            }
+            transaction.RecordStage("waitingForConcurrentIdeInstaller", manifest, scope, null, stageId);
+            callbacks.SetStatus("waitingForIdeInstaller");
+            Stopwatch waited = Stopwatch.StartNew();
+            while (IsIdeInstallerRunning())
+            {
+                if (callbacks.IsCancellationRequested())
+                {
+                    throw new InstallerFailureException(10, "cancelled");
+                }
+                if (waited.Elapsed >= WaitLimit)
+                {
+                    return RunningIdeInstallerWaitResult.TimedOut;
+                }
+                Thread.Sleep(PollMilliseconds);
+            }
+            return RunningIdeInstallerWaitResult.Completed;
+        }
+
+        // Inno Setup 的 SetupMutex：安装时为 "<AppMutex>setup"，后台更新时为 "<AppMutex>-updating"。
+        private static bool IsIdeInstallerRunning()
+        {
+            foreach (string name in new[] { InstallerIdentity.IdeMutexName + "setup", InstallerIdentity.IdeMutexName + "-updating" })
+            {
+                try
+                {
+                    Mutex mutex;
+                    if (Mutex.TryOpenExisting(name, out mutex))
+                    {
+                        mutex.Dispose();
+                        return true;
+                    }
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return true;
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return false;
+        }
+    }
+}
