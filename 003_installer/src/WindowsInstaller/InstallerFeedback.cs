@@ -32,9 +32,9 @@ namespace Galrinor.Space.WindowsInstaller {
                 values[name] = arguments[index + 1];
             }
             Uri baseUrl;
-            string version, stage, language, errorCode;
+            string url, version, stage, language, errorCode;
             int code;
-            if (!values.TryGetValue("--base-url", out string url) || !Uri.TryCreate(url, UriKind.Absolute, out baseUrl)
+            if (!values.TryGetValue("--base-url", out url) || !Uri.TryCreate(url, UriKind.Absolute, out baseUrl)
                 || (baseUrl.Scheme != Uri.UriSchemeHttps && baseUrl.Scheme != Uri.UriSchemeHttp)
                 || !values.TryGetValue("--version", out version) || !VersionPattern.IsMatch(version)
                 || !values.TryGetValue("--stage", out stage) || !StagePattern.IsMatch(stage)

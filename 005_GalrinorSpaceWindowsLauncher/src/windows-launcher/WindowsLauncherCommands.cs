@@ -38,7 +38,7 @@ namespace Galrinor.Space.WindowsLauncher {
                             }
                             long started = 0;
                             try {
-                                started = (long)(process.StartTime.ToUniversalTime() - LauncherCommandState.Epoch).TotalMilliseconds;
+                                started = (long)(process.StartTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
                             } catch (Exception) {
                             }
                             lines[process.Id] = process.Id.ToString(CultureInfo.InvariantCulture) + "\t" +
@@ -164,8 +164,6 @@ namespace Galrinor.Space.WindowsLauncher {
     }
 
     internal static class LauncherCommandState {
-        internal static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         // The executable the launcher would start for installDir, or null when the launcher's state
         // names another installation, failed to read, or (with settledOnly) an update is under way.
         internal static string SelectedExecutable(string installDirectory, bool settledOnly) {
