@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Galrinor.Space.WindowsInstaller;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Galrinor.Tests {
@@ -101,6 +102,32 @@ namespace Galrinor.Tests {
             Assert.False(Directory.Exists(backup));
             Assert.Equal(new[] { "Galrinor CN.exe", "resources", "resources/app.asar", "user-notes.txt" }, Files("target"));
             Assert.Equal("legacy app", File.ReadAllText(Path.Combine(target, "Galrinor CN.exe")));
+        }
+
+        [Fact]
+        public void ReplacementMovesTheGalrinorRegistrationAsideAndRestoresItUnchanged() {
+            const string install = @"SOFTWARE\f160a86b-5726-553b-9fff-d78743c4373f";
+            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\f160a86b-5726-553b-9fff-d78743c4373f";
+            string backup = LegacyReplacementRegistry.CreateBackupKey(Guid.NewGuid().ToString("N"));
+            using (RegistryLock.Take())
+            try {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(install)) key.SetValue("InstallLocation", root);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(uninstall + @"\Details")) key.SetValue("EstimatedSize", 7, RegistryValueKind.DWord);
+                LegacyReplacementRegistry.BackupAndRemove("user", backup);
+                Assert.Null(Registry.CurrentUser.OpenSubKey(install));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(uninstall));
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(backup + @"\install")) Assert.Equal(root, key.GetValue("InstallLocation"));
+                LegacyReplacementRegistry.Restore("user", backup);
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(install)) Assert.Equal(root, key.GetValue("InstallLocation"));
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(uninstall + @"\Details")) {
+                    Assert.Equal(7, key.GetValue("EstimatedSize"));
+                    Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("EstimatedSize"));
+                }
+            } finally {
+                Registry.CurrentUser.DeleteSubKeyTree(install, false);
+                Registry.CurrentUser.DeleteSubKeyTree(uninstall, false);
+                Registry.CurrentUser.DeleteSubKeyTree(backup, false);
+            }
         }
 
         [Fact]

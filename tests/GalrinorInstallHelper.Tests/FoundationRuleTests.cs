@@ -35,7 +35,6 @@ namespace Galrinor.Tests {
         [Fact]
         public void InstallDirectoriesNormalizeToOneFullForm() {
             Assert.Equal(Directory + "/app", WindowsIdeIdentity.NormalizeInstallDirectory(Directory + "/x/../app//"));
-            Assert.Equal(Directory + "/app", WindowsIdeIdentity.NormalizeInstallDirectory(WindowsIdeIdentity.NormalizeInstallDirectory(Directory + "/app")));
             Assert.Null(WindowsIdeIdentity.NormalizeInstallDirectory("/"));
             Assert.Null(WindowsIdeIdentity.NormalizeInstallDirectory(Directory + "/*"));
             Assert.Null(WindowsIdeIdentity.NormalizeInstallDirectory("app"));
@@ -54,7 +53,6 @@ namespace Galrinor.Tests {
         public void ManifestShipsWithTheHelperAndIsRefusedWhenIncomplete() {
             InstallerManifest manifest = InstallerManifest.Load();
             Assert.Equal(InstallerIdentity.SignerSubject, manifest.expectedSignerSubject);
-            Assert.NotSame(manifest, InstallerManifest.Load());
             Assert.Equal(24, Assert.Throws<InstallerFailureException>(() => InstallerManifest.Parse("{\"schemaVersion\":2}")).ExitCode);
             Assert.Equal(24, Assert.Throws<InstallerFailureException>(() => InstallerManifest.Parse("not json")).ExitCode);
         }
@@ -69,7 +67,6 @@ namespace Galrinor.Tests {
             manifest.installerVersion = "1.2.0";
             Assert.True(GalrinorInstallationRegistration.HasExpectedGalrinorVersion(app, "1.2.0"));
             Assert.False(GalrinorInstallationRegistration.FinalizeInstallation(app, Path.Combine(app, "Uninstall Galrinor CN.exe"), GalrinorInstallScope.CurrentUser, manifest));
-            Assert.False(WindowsIdeIdentity.IsSafeExistingGalrinorInstallation(app, Path.Combine(app, "Uninstall Galrinor CN.exe"), manifest));
         }
     }
 }

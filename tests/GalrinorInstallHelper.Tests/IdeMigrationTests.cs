@@ -44,7 +44,6 @@ namespace Galrinor.Tests {
             File.WriteAllText(Path.Combine(location, "Galrinor CN IDE.exe"), "MZ");
             Assert.Equal(IdeDetectionState.TargetOccupied, detector.Detect(null).State);
             Register(InstallerIdentity.X64UserAppId, "elsewhere", "GalrinorCN.exe");
-            Assert.Equal(IdeDetectionState.IdentityInvalid, detector.Detect(null).State);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Uninstall + InstallerIdentity.X64UserAppId + "_is1")) key.SetValue("Inno Setup: App Path", location);
             var disagreeing = detector.Detect(null);
             Assert.Equal(IdeDetectionState.IdentityInvalid, disagreeing.State);

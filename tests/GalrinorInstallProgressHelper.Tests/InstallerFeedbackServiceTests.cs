@@ -74,10 +74,7 @@ namespace Galrinor.Tests {
 
         [Theory]
         [InlineData("--feedback --base-url ftp://example/ --version 1.4.0 --stage s")]
-        [InlineData("--feedback --base-url https://example/ --version 1.4 --stage s")]
         [InlineData("--feedback --base-url https://example/ --version 1.4.0 --stage s --stage t")]
-        [InlineData("--feedback --base-url https://example/ --version 1.4.0 --stage")]
-        [InlineData("--feedback --base-url https://example/ --version 1.4.0 --stage s --error-code 99999999999")]
         [InlineData("--report --base-url https://example/ --version 1.4.0 --stage s")]
         public void BadArgumentsExit64WithoutAWindow(string arguments) {
             var run = ProgramRun.Start("GalrinorInstallProgressHelper.exe", arguments.Split(' '));

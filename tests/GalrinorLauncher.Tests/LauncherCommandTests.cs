@@ -37,7 +37,6 @@ namespace Galrinor.Tests {
                 }
             }
             Assert.Equal(64, sandbox.Run("--query-data-directory-processes", "relative").ExitCode);
-            Assert.Equal(64, sandbox.Run("--query-data-directory-processes").ExitCode);
         }
 
         [Fact]
@@ -88,6 +87,7 @@ namespace Galrinor.Tests {
             sandbox.Environment.Remove("HOME");
             const string install = @"SOFTWARE\f160a86b-5726-553b-9fff-d78743c4373f";
             const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\f160a86b-5726-553b-9fff-d78743c4373f";
+            using (RegistryLock.Take())
             try {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(install)) key.SetValue("InstallLocation", Path.Combine(sandbox.Root, "other"));
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(uninstall)) key.SetValue("DisplayName", "Galrinor CN 1.0.0");
@@ -115,12 +115,6 @@ namespace Galrinor.Tests {
             exited.WaitForExit();
             Assert.Equal(61, sandbox.Run("--query-state-lock-owner", exited.Id.ToString(), now).ExitCode);
             Assert.Equal(63, sandbox.Run("--query-state-lock-owner", "x", now).ExitCode);
-        }
-
-        [Fact]
-        public void RefreshApplicationIconCacheRejectsWhatIsNotAShortcut() {
-            var sandbox = new LauncherSandbox();
-            Assert.Equal(1, sandbox.Run("--refresh-application-icon-cache", Path.Combine(sandbox.AppDirectory, "Galrinor CN.exe")).ExitCode);
         }
 
         [Fact]

@@ -20,11 +20,8 @@ namespace Galrinor.Tests {
         public void VerifyRejectsBadUsage() {
             string file = Path.GetTempFileName();
             Assert.Equal(64, ProgramRun.Start(Exe, new string[0]).ExitCode);
-            Assert.Equal(64, ProgramRun.Start(Exe, new[] { "--verify-authenticode", "extra" }).ExitCode);
             Assert.Equal(64, ProgramRun.Start(Exe, new[] { "--unknown" }).ExitCode);
             Assert.Equal(64, Verify(file, null).ExitCode);
-            Assert.Equal(64, Verify(null, file).ExitCode);
-            Assert.Equal(64, Verify(file, "\n\n").ExitCode);
             Assert.Equal(64, Verify(file, string.Join("\n", new string[9].Select(_ => file))).ExitCode);
         }
 

@@ -8,10 +8,6 @@ using System.Threading;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// 把 NSIS 解压到暂存目录的应用文件复制到安装目录：支持长路径，拒绝链接，被替换的文件保留原有权限，
-    /// 并在 NSIS 的进度条上显示进度。
-    /// </summary>
     internal static class ApplicationFileCopier
     {
         private const int Attempts = 5;

@@ -6,9 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// 下载清单固定的 IDE 安装器：大小与 sha256 都匹配后才以最终文件名出现在事务的 artifacts 目录中。
-    /// </summary>
     internal sealed class ArtifactDownloader
     {
         private const int ChunkBytes = 80 * 1024;

@@ -4,9 +4,6 @@ namespace Galrinor.Space.WindowsInstaller
 {
     internal static class AuthenticodeVerifier
     {
-        /// <summary>
-        /// 文件须有受信任的 Authenticode 签名，且签名者为预期主体之一（与快速更新信任锚同一校验）。
-        /// </summary>
         public static bool IsTrustedFile(string path, params string[] expectedSignerSubjects)
         {
             try

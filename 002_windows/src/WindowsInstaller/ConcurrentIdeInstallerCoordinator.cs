@@ -4,9 +4,6 @@ using System.Threading;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// 另一个 IDE 安装器（Inno SetupMutex）运行时先等待它结束，再重新检测迁移目标。
-    /// </summary>
     internal sealed class ConcurrentIdeInstallerCoordinator
     {
         private const int PollMilliseconds = 500;
@@ -46,14 +43,7 @@ namespace Galrinor.Space.WindowsInstaller
             {
                 return null;
             }
-            MigrationOperationResult blocked =
-                currentState.State == IdeDetectionState.AmbiguousIde || currentState.State == IdeDetectionState.ScopeConflict
-                    ? new MigrationOperationResult(20, "ambiguousIde")
-                    : currentState.State == IdeDetectionState.ArchitectureUnsupported
-                        ? new MigrationOperationResult(27, "architectureUnsupported")
-                        : currentState.State == IdeDetectionState.TargetOccupied
-                            ? new MigrationOperationResult(21, "targetOccupied")
-                            : new MigrationOperationResult(21, "identityInvalid");
+            MigrationOperationResult blocked = Program.ResultForDetectionState(currentState.State);
             transaction.RecordStage("blocked", manifest, scope, blocked.ExitCode, stageId);
             return blocked;
         }

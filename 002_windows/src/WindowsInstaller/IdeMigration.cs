@@ -7,9 +7,6 @@ using Microsoft.Win32;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// 旧版 IDE 的 Inno Setup 注册：Uninstall\{AppId}_is1，范围与架构由 AppId 决定。
-    /// </summary>
     internal sealed class IdeRegistration
     {
         internal IdeRegistration(string appId, RegistryHive hive, string installLocation, IdeLayout layout)
@@ -51,9 +48,6 @@ namespace Galrinor.Space.WindowsInstaller
         public IdeRegistration Registration { get; private set; }
     }
 
-    /// <summary>
-    /// 只读检测：从注册表与文件判断旧版 IDE 是否需要迁移为 Galrinor CN IDE。
-    /// </summary>
     internal sealed class WindowsIdeDetector
     {
         private const string UninstallKeyPrefix = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
@@ -127,9 +121,6 @@ namespace Galrinor.Space.WindowsInstaller
                 registration);
         }
 
-        /// <summary>
-        /// IDE 安装器运行之后：注册表应指向受信任的新 IDE，且不再有旧可执行文件。
-        /// </summary>
         public IdeDetectionState VerifyMigration(IdeRegistration registration)
         {
             string location;
@@ -147,9 +138,6 @@ namespace Galrinor.Space.WindowsInstaller
                     : IdeDetectionState.IdentityInvalid;
         }
 
-        /// <summary>
-        /// 新 IDE 已就位后删除残留的旧 IDE 可执行文件（只删受信任的单个文件，不结束进程、不删目录）。
-        /// </summary>
         public bool TryReleaseLegacyExecutable(IdeRegistration registration)
         {
             string location;

@@ -5,9 +5,6 @@ using System.Linq;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// NSIS 传给安装辅助程序的参数：--name value，最多一个操作开关，--install-directory 必填。
-    /// </summary>
     internal sealed class InstallerArguments
     {
         private static readonly string[] Actions =

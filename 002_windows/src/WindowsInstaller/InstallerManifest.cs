@@ -5,9 +5,6 @@ using System.Web.Script.Serialization;
 
 namespace Galrinor.Space.WindowsInstaller
 {
-    /// <summary>
-    /// 随安装辅助程序签名的发布清单（嵌入资源 installer-manifest.json，由发布流程按版本生成）。
-    /// </summary>
     internal sealed class InstallerManifest
     {
         private const string ResourceName = "Galrinor.Space.WindowsInstaller.installer-manifest.json";

@@ -458,7 +458,7 @@ namespace Galrinor.Space.WindowsInstaller
             return new MigrationOperationResult(1, "completing");
         }
 
-        private static MigrationOperationResult ResultForDetectionState(IdeDetectionState state)
+        internal static MigrationOperationResult ResultForDetectionState(IdeDetectionState state)
         {
             if (state == IdeDetectionState.AmbiguousIde ||
                 state == IdeDetectionState.ScopeConflict)

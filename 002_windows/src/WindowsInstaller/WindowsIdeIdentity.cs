@@ -6,10 +6,6 @@ namespace Galrinor.Space.WindowsInstaller
 {
     internal static class WindowsIdeIdentity
     {
-        /// <summary>
-        /// 完整路径（X:\… 或 \\server\share\…）的规范形式，去掉末尾分隔符；相对路径、设备路径、
-        /// 通配符与卷根返回 null。纯字符串处理，不访问文件系统。
-        /// </summary>
         public static string NormalizeInstallDirectory(string path)
         {
             if (string.IsNullOrWhiteSpace(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0 ||

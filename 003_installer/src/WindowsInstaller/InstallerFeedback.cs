@@ -162,12 +162,9 @@ namespace Galrinor.Space.WindowsInstaller {
                 }
             }
             var json = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(buffer.ToArray())) as Dictionary<string, object>;
-            object reference = null, data;
-            if (json != null && !json.TryGetValue("reference", out reference) && json.TryGetValue("data", out data)) {
-                var nested = data as Dictionary<string, object>;
-                if (nested != null) {
-                    nested.TryGetValue("reference", out reference);
-                }
+            object reference = null;
+            if (json != null) {
+                json.TryGetValue("reference", out reference);
             }
             string value = reference as string;
             return value != null && ReferencePattern.IsMatch(value) ? value : null;

@@ -44,9 +44,6 @@ namespace Galrinor.Space.WindowsInstaller
         internal SandboxAccessFailure(String reason)
             : base(reason)
         {
-            Reason = reason;
         }
-
-        internal String Reason { get; private set; }
     }
 }
