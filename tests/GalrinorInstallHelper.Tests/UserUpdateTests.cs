@@ -42,6 +42,14 @@ namespace Galrinor.Tests {
         }
 
         [Fact]
+        public void MergedStateKeepsTheUserExecutableWhenTheStableStateNamesNoFolder() {
+            WriteState("appExecutable=Galrinor CN.exe");
+            File.WriteAllText(Path.Combine(root, "install.ini"), "status=healthy\n");
+            LauncherState merged = LauncherState.Merge(LauncherState.Read(Path.Combine(root, "install.ini")), LauncherState.Read(StatePath));
+            Assert.Equal("Galrinor CN.exe", merged.ApplicationExecutable);
+        }
+
+        [Fact]
         public void FreshInstallIsMarkedForRepairUntilInstalled() {
             UserUpdateState.Begin(StatePath, ContextPath, "1.4.0");
             UserUpdateState.Replacing(StatePath, ContextPath, "1.4.0", InstallDirectory);

@@ -14,6 +14,14 @@ namespace Galrinor.Tests {
         }
 
         [Fact]
+        public void LaunchStartsTheUserInstallationWhenInstallIniNamesNoFolder() {
+            var sandbox = new LauncherSandbox();
+            File.WriteAllText(Path.Combine(sandbox.LauncherDirectory, "install.ini"), "status=healthy\n");
+            Assert.Equal(0, sandbox.Run().ExitCode);
+            Assert.Single(sandbox.Starts(""));
+        }
+
+        [Fact]
         public void LaunchOfAMissingApplicationShowsTheMissingMessage() {
             var sandbox = new LauncherSandbox();
             sandbox.WriteState("status=healthy", "appExecutable=.galrinor-user-update-repair-required\\");

@@ -795,7 +795,7 @@ internal static class InstallerFeedbackLauncher {
         }
         string normalizedLanguage = language == "zh-CN" ? "zh-CN" : "en-US";
         try {
-            Process.Start(new ProcessStartInfo {
+            using (Process.Start(new ProcessStartInfo {
                 FileName = helperPath,
                 UseShellExecute = false,
                 CreateNoWindow = false,
@@ -806,7 +806,8 @@ internal static class InstallerFeedbackLauncher {
                     "--language", Quote(normalizedLanguage),
                     "--stage", Quote(stage)
                 })
-            });
+            })) {
+            }
         } catch (Exception) {
             // Feedback is only a convenience path and must not alter installation outcome.
         }

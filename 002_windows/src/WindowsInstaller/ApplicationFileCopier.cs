@@ -61,12 +61,13 @@ namespace Galrinor.Space.WindowsInstaller
                 foreach (string file in sourceFiles)
                 {
                     string from = Combine(source, file);
+                    byte[] descriptor = null;
                     for (int attempt = 1; ; attempt++)
                     {
                         attempts++;
                         try
                         {
-                            CopyFile(from, Combine(target, file));
+                            CopyFile(from, Combine(target, file), ref descriptor);
                             break;
                         }
                         catch (Exception error)
@@ -99,9 +100,8 @@ namespace Galrinor.Space.WindowsInstaller
         }
 
         // 先删除旧文件再复制，避免通过预置的硬链接以安装器权限写入别处；旧文件的 DACL 写回新文件。
-        private static void CopyFile(string source, string destination)
+        private static void CopyFile(string source, string destination, ref byte[] descriptor)
         {
-            byte[] descriptor = null;
             if (File.Exists(destination) || Directory.Exists(destination) || ApplicationOwnedFileCleaner.IsReparsePoint(destination))
             {
                 if (ApplicationOwnedFileCleaner.IsReparsePoint(destination))

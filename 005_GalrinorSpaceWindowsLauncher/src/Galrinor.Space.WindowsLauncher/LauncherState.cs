@@ -79,13 +79,14 @@ internal sealed class LauncherState {
   public static LauncherState Merge(LauncherState stableState, LauncherState userState) {
     string stableInstallDirectory = stableState.InstallDirectory;
     bool sameInstallation = String.IsNullOrWhiteSpace(stableInstallDirectory) || SamePath(stableInstallDirectory, userState.InstallDirectory);
+    string installDirectory = !String.IsNullOrWhiteSpace(stableInstallDirectory) ? stableInstallDirectory : userState.InstallDirectory;
     return new LauncherState {
       expectedRevision = userState.expectedRevision,
       InstallationMismatch = !sameInstallation,
       ReadFailed = stableState.ReadFailed || userState.ReadFailed,
       Status = sameInstallation && !String.IsNullOrWhiteSpace(userState.Status) ? userState.Status : stableState.Status,
-      InstallDirectory = !String.IsNullOrWhiteSpace(stableInstallDirectory) ? stableInstallDirectory : userState.InstallDirectory,
-      ApplicationExecutable = sameInstallation && IsSafeExecutable(stableInstallDirectory, userState.ApplicationExecutable) ? userState.ApplicationExecutable : stableState.ApplicationExecutable,
+      InstallDirectory = installDirectory,
+      ApplicationExecutable = sameInstallation && IsSafeExecutable(installDirectory, userState.ApplicationExecutable) ? userState.ApplicationExecutable : stableState.ApplicationExecutable,
       PreviousExecutable = sameInstallation ? userState.PreviousExecutable : null,
       CandidateExecutable = sameInstallation ? userState.CandidateExecutable : null,
       ApplyToken = sameInstallation ? userState.ApplyToken : null,

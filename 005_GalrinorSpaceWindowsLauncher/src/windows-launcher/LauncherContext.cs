@@ -403,7 +403,8 @@ namespace Galrinor.Space.WindowsLauncher {
             }
 
             try {
-                StartApplication(executablePath);
+                using (StartApplication(executablePath)) {
+                }
                 return true;
             } catch (Exception) {
                 MessageBox.Show(
@@ -627,7 +628,8 @@ namespace Galrinor.Space.WindowsLauncher {
                 }
 
                 try {
-                    StartApplication(executablePath);
+                    using (StartApplication(executablePath)) {
+                    }
                     diagnostics.Record("rollback_completed", state, null, null, "none");
                     return UpdatePollResult.RolledBack;
                 } catch (Exception error) {
@@ -808,7 +810,8 @@ namespace Galrinor.Space.WindowsLauncher {
                 return UpdatePollResult.Waiting;
             }
             try {
-                StartApplication(executablePath);
+                using (StartApplication(executablePath)) {
+                }
             } catch (Exception) {
             }
             return UpdatePollResult.Cancelled;

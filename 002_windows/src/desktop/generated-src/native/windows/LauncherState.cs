@@ -343,16 +343,17 @@ namespace Galrinor.Space.WindowsLauncher
             string stableInstallDirectory = stableState.InstallDirectory;
             bool sameInstallation = string.IsNullOrWhiteSpace(stableInstallDirectory) ||
                                     SamePath(stableInstallDirectory, userState.InstallDirectory);
+            string installDirectory = !string.IsNullOrWhiteSpace(stableInstallDirectory)
+                ? stableInstallDirectory : userState.InstallDirectory;
             return new LauncherState
             {
                 expectedRevision = userState.expectedRevision,
                 InstallationMismatch = !sameInstallation,
                 ReadFailed = stableState.ReadFailed || userState.ReadFailed,
                 Status = sameInstallation && !string.IsNullOrWhiteSpace(userState.Status) ? userState.Status : stableState.Status,
-                InstallDirectory = !string.IsNullOrWhiteSpace(stableInstallDirectory)
-                    ? stableInstallDirectory : userState.InstallDirectory,
+                InstallDirectory = installDirectory,
                 ApplicationExecutable = sameInstallation &&
-                                        IsSafeExecutable(stableInstallDirectory,
+                                        IsSafeExecutable(installDirectory,
                                             userState.ApplicationExecutable)
                     ? userState.ApplicationExecutable : stableState.ApplicationExecutable,
                 PreviousExecutable = sameInstallation ? userState.PreviousExecutable : null,
