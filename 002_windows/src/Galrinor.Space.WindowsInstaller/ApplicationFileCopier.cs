@@ -93,7 +93,7 @@ namespace Galrinor.Space.WindowsInstaller
             }
             catch (Exception error)
             {
-                int code = error is UnauthorizedAccessException ? 26 : 24;
+                int code = error is UnauthorizedAccessException ? InstallerExitCodes.PermissionDenied : InstallerExitCodes.HealthCheckFailed;
                 measurement.Complete("failure", code, InstallerPerformanceLog.ErrorCode(error), bytes, files, directories, attempts);
                 return code;
             }

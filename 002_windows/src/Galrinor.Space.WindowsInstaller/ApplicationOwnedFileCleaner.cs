@@ -266,7 +266,7 @@ namespace Galrinor.Space.WindowsInstaller
             }
             catch (Exception error)
             {
-                throw new InstallerFailureException(26, "replacementVerificationFailed", error);
+                throw new InstallerFailureException(InstallerExitCodes.PermissionDenied, "replacementVerificationFailed", error);
             }
             finally
             {

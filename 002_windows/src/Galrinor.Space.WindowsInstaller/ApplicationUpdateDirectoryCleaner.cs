@@ -73,7 +73,7 @@ namespace Galrinor.Space.WindowsInstaller
             catch (Exception error)
             {
                 Win32Exception win32Error = error as Win32Exception;
-                measurement.Complete("failure", 24, win32Error == null
+                measurement.Complete("failure", InstallerExitCodes.HealthCheckFailed, win32Error == null
                     ? (int?)null : win32Error.NativeErrorCode);
                 return false;
             }

@@ -23,7 +23,7 @@ namespace Galrinor.Space.WindowsInstaller
                 !Regex.IsMatch(artifact.fileName, @"^[A-Za-z0-9._-]+\.exe$") || !Regex.IsMatch(artifact.sha256 ?? "", "^[0-9a-f]{64}$") ||
                 !Uri.TryCreate(artifact.url, UriKind.Absolute, out url) || (url.Scheme != Uri.UriSchemeHttps && url.Scheme != Uri.UriSchemeHttp))
             {
-                throw new InstallerFailureException(22, "artifactUnavailable");
+                throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactUnavailable");
             }
             string final = Path.Combine(artifactDirectory, artifact.fileName);
             string partial = final + ".download";
@@ -42,11 +42,11 @@ namespace Galrinor.Space.WindowsInstaller
             }
             catch (Exception error)
             {
-                throw new InstallerFailureException(22, "storageUnavailable", error);
+                throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "storageUnavailable", error);
             }
             if (cancelled())
             {
-                throw new InstallerFailureException(10, "cancelled");
+                throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
             }
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             try
@@ -55,11 +55,11 @@ namespace Galrinor.Space.WindowsInstaller
                 {
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
-                        throw new InstallerFailureException(22, "artifactUnavailable");
+                        throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactUnavailable");
                     }
                     if (response.ContentLength >= 0 && response.ContentLength != artifact.size)
                     {
-                        throw new InstallerFailureException(22, "artifactInvalid");
+                        throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactInvalid");
                     }
                     using (Stream input = response.GetResponseStream())
                     using (FileStream output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -74,14 +74,14 @@ namespace Galrinor.Space.WindowsInstaller
                             received += read;
                             if (received > artifact.size)
                             {
-                                throw new InstallerFailureException(22, "artifactInvalid");
+                                throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactInvalid");
                             }
                             sha.TransformBlock(buffer, 0, read, null, 0);
                             output.Write(buffer, 0, read);
                             if (cancelled())
                             {
                                 request.Abort();
-                                throw new InstallerFailureException(10, "cancelled");
+                                throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
                             }
                             if (received - reported >= ProgressStepBytes)
                             {
@@ -92,13 +92,13 @@ namespace Galrinor.Space.WindowsInstaller
                         sha.TransformFinalBlock(buffer, 0, 0);
                         if (received != artifact.size || Hex(sha.Hash) != artifact.sha256)
                         {
-                            throw new InstallerFailureException(22, "artifactInvalid");
+                            throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactInvalid");
                         }
                     }
                 }
                 if (cancelled())
                 {
-                    throw new InstallerFailureException(10, "cancelled");
+                    throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
                 }
                 File.Move(partial, final);
                 progress(artifact.size, artifact.size);
@@ -117,7 +117,7 @@ namespace Galrinor.Space.WindowsInstaller
                 {
                     throw;
                 }
-                throw new InstallerFailureException(22, error is WebException ? "artifactUnavailable" : "storageUnavailable", error);
+                throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, error is WebException ? "artifactUnavailable" : "storageUnavailable", error);
             }
         }
 

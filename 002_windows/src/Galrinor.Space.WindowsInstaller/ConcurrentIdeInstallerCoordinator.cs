@@ -29,15 +29,15 @@ namespace Galrinor.Space.WindowsInstaller
             IdeInstallScope? scope = currentState.Registration == null ? (IdeInstallScope?)null : currentState.Registration.Scope;
             if (WaitForRunningInstaller(scope, stageId) == RunningIdeInstallerWaitResult.TimedOut)
             {
-                transaction.RecordStage("blocked", manifest, scope, 20, stageId);
-                return new MigrationOperationResult(20, "ideInstallerRunning");
+                transaction.RecordStage("blocked", manifest, scope, InstallerExitCodes.AmbiguousIde, stageId);
+                return new MigrationOperationResult(InstallerExitCodes.AmbiguousIde, "ideInstallerRunning");
             }
             currentState = detector.Detect(ideDetectionDirectory);
             scope = currentState.Registration == null ? (IdeInstallScope?)null : currentState.Registration.Scope;
             if (currentState.State == IdeDetectionState.NoIde || currentState.State == IdeDetectionState.IdeReady)
             {
                 transaction.RecordStage("completed", manifest, scope, null, stageId);
-                return new MigrationOperationResult(0, "completing");
+                return new MigrationOperationResult(InstallerExitCodes.Success, "completing");
             }
             if (currentState.State == IdeDetectionState.IdeMigrationRequired)
             {
@@ -70,7 +70,7 @@ namespace Galrinor.Space.WindowsInstaller
             {
                 if (callbacks.IsCancellationRequested())
                 {
-                    throw new InstallerFailureException(10, "cancelled");
+                    throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
                 }
                 if (waited.Elapsed >= WaitLimit)
                 {

@@ -141,7 +141,7 @@ namespace Galrinor.Space.WindowsInstaller
 
         private static InstallerFailureException Invalid()
         {
-            return new InstallerFailureException(24, "unexpectedFailure");
+            return new InstallerFailureException(InstallerExitCodes.HealthCheckFailed, "unexpectedFailure");
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Galrinor.Space.WindowsInstaller
             {
                 if (stream == null)
                 {
-                    throw new InstallerFailureException(24, "unexpectedFailure");
+                    throw new InstallerFailureException(InstallerExitCodes.HealthCheckFailed, "unexpectedFailure");
                 }
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                 {
@@ -41,12 +41,12 @@ namespace Galrinor.Space.WindowsInstaller
             }
             catch (Exception error)
             {
-                throw new InstallerFailureException(24, "unexpectedFailure", error);
+                throw new InstallerFailureException(InstallerExitCodes.HealthCheckFailed, "unexpectedFailure", error);
             }
             if (manifest == null || manifest.schemaVersion != 1 || string.IsNullOrEmpty(manifest.installerVersion) ||
                 string.IsNullOrEmpty(manifest.expectedSignerSubject))
             {
-                throw new InstallerFailureException(24, "unexpectedFailure");
+                throw new InstallerFailureException(InstallerExitCodes.HealthCheckFailed, "unexpectedFailure");
             }
             return manifest;
         }

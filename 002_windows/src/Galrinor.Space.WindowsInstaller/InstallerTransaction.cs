@@ -187,7 +187,7 @@ namespace Galrinor.Space.WindowsInstaller
 
         private static InstallerFailureException StorageUnavailable(Exception error)
         {
-            return new InstallerFailureException(22, "storageUnavailable", error);
+            return new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "storageUnavailable", error);
         }
 
         private static void EnsureSafeParentDirectory(string path, bool allowReparsePoint)

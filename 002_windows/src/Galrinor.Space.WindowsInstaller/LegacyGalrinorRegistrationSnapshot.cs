@@ -165,7 +165,7 @@ namespace Galrinor.Space.WindowsInstaller
 
         private static InstallerFailureException IdentityFailure()
         {
-            return new InstallerFailureException(21, "identityInvalid");
+            return new InstallerFailureException(InstallerExitCodes.IdentityInvalid, "identityInvalid");
         }
 
         private sealed class RegistrationEntry

@@ -77,7 +77,7 @@ namespace Galrinor.Space.WindowsInstaller
 
         private static InstallerFailureException Failure(Exception error)
         {
-            return new InstallerFailureException(22, "storageUnavailable", error);
+            return new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "storageUnavailable", error);
         }
     }
 }

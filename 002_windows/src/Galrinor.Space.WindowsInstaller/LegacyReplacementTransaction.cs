@@ -80,7 +80,7 @@ namespace Galrinor.Space.WindowsInstaller
                 catch (Exception error)
                 {
                     throw new InstallerFailureException(
-                        22,
+                        InstallerExitCodes.ArtifactUnavailable,
                         "storageUnavailable",
                         error);
                 }
@@ -129,7 +129,7 @@ namespace Galrinor.Space.WindowsInstaller
                 StringComparison.OrdinalIgnoreCase))
             {
                 throw new InstallerFailureException(
-                    3,
+                    InstallerExitCodes.ReplacementRecovered,
                     "replacementRecovered");
             }
         }
@@ -189,7 +189,7 @@ namespace Galrinor.Space.WindowsInstaller
                     "legacyReplacementPrepared",
                     manifest,
                     scope);
-                return 2;
+                return InstallerExitCodes.ReplacementPrepared;
             }
             catch (Exception error)
             {
@@ -233,7 +233,7 @@ namespace Galrinor.Space.WindowsInstaller
                 finalized = IsFinalizedReplacement(state);
                 validate.Complete(
                     finalized ? "success" : "failure",
-                    finalized ? 0 : 21);
+                    finalized ? InstallerExitCodes.Success : InstallerExitCodes.IdentityInvalid);
             }
             catch (Exception error)
             {
@@ -266,7 +266,7 @@ namespace Galrinor.Space.WindowsInstaller
                 out cleanupFailure);
             cleanup.Complete(
                 cleanupSucceeded ? "success" : "failure",
-                cleanupSucceeded ? 0 : 24,
+                cleanupSucceeded ? InstallerExitCodes.Success : InstallerExitCodes.HealthCheckFailed,
                 cleanupSucceeded ? null : (long?)cleanupFailure);
             DeleteState();
             if (!cleanupSucceeded)
@@ -725,7 +725,7 @@ namespace Galrinor.Space.WindowsInstaller
         private static InstallerFailureException Failure(
             string messageKey)
         {
-            return new InstallerFailureException(26, messageKey);
+            return new InstallerFailureException(InstallerExitCodes.PermissionDenied, messageKey);
         }
 
         private static InstallerFailureException Failure(
@@ -733,7 +733,7 @@ namespace Galrinor.Space.WindowsInstaller
             Exception error)
         {
             return new InstallerFailureException(
-                26,
+                InstallerExitCodes.PermissionDenied,
                 messageKey,
                 error);
         }

@@ -16,29 +16,29 @@ internal sealed class InnoInstallerRunner {
                 exitCode = RunNormally(installerPath);
             }
             if (exitCode == 2 || exitCode == 5) {
-                throw new InstallerFailureException(10, "cancelled");
+                throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
             }
             if (exitCode != 0) {
-                throw new InstallerFailureException(23, "ideInstallerFailed");
+                throw new InstallerFailureException(InstallerExitCodes.IdeInstallerFailed, "ideInstallerFailed");
             }
         } catch (InstallerFailureException) {
             throw;
         } catch (System.ComponentModel.Win32Exception exception) {
             if (exception.NativeErrorCode == 1223) {
                 throw new InstallerFailureException(
-                    26,
+                    InstallerExitCodes.PermissionDenied,
                     "permissionDenied",
                     exception
                 );
             }
             throw new InstallerFailureException(
-                23,
+                InstallerExitCodes.IdeInstallerFailed,
                 "ideInstallerFailed",
                 exception
             );
         } catch (Exception exception) {
             throw new InstallerFailureException(
-                23,
+                InstallerExitCodes.IdeInstallerFailed,
                 "ideInstallerFailed",
                 exception
             );
@@ -77,7 +77,7 @@ internal sealed class InnoInstallerRunner {
     private static int RunAsInteractiveUser(string installerPath) {
         Process shellProcess = WindowsProcessSecurity.FindInteractiveShellProcess();
         if (shellProcess == null) {
-            throw new InstallerFailureException(26, "permissionDenied");
+            throw new InstallerFailureException(InstallerExitCodes.PermissionDenied, "permissionDenied");
         }
 
         IntPtr shellToken = IntPtr.Zero;
@@ -92,7 +92,7 @@ internal sealed class InnoInstallerRunner {
                 );
             }
             if (!WindowsProcessSecurity.TokenBelongsToCurrentUser(shellToken)) {
-                throw new InstallerFailureException(26, "permissionDenied");
+                throw new InstallerFailureException(InstallerExitCodes.PermissionDenied, "permissionDenied");
             }
             if (!NativeMethods.DuplicateTokenEx(
                     shellToken,
@@ -223,7 +223,7 @@ internal sealed class MigrationForm : System.Windows.Forms.Form {
     ) {
         localization = installerLocalization;
         operation = migrationOperation;
-        exitCode = 10;
+        exitCode = InstallerExitCodes.Cancelled;
         currentDescriptionKey = "description";
         currentStatusKey = "preparing";
         Font = System.Drawing.SystemFonts.MessageBoxFont;
@@ -376,7 +376,7 @@ internal sealed class MigrationForm : System.Windows.Forms.Form {
                 );
             } catch (Exception) {
                 eventArgs.Result = new MigrationOperationResult(
-                    24,
+                    InstallerExitCodes.HealthCheckFailed,
                     "unexpectedFailure"
                 );
             }
@@ -393,13 +393,13 @@ internal sealed class MigrationForm : System.Windows.Forms.Form {
         var result = eventArgs.Result as MigrationOperationResult;
         if (result == null) {
             result = new MigrationOperationResult(
-                24,
+                InstallerExitCodes.HealthCheckFailed,
                 "unexpectedFailure"
             );
         }
         exitCode = result.ExitCode;
-        if (exitCode == 0 || exitCode == 1
-            || exitCode == 10) {
+        if (exitCode == InstallerExitCodes.Success || exitCode == InstallerExitCodes.MigrationCompleted
+            || exitCode == InstallerExitCodes.Cancelled) {
             Close();
             return;
         }

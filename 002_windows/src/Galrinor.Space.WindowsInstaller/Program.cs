@@ -96,14 +96,14 @@ namespace Galrinor.Space.WindowsInstaller
             }
             if (!WindowsProcessSecurity.IsElevationCompatibleWithInteractiveUser())
             {
-                return FinishBlocked(localization, parsedArguments.Silent, 26, "permissionDenied");
+                return FinishBlocked(localization, parsedArguments.Silent, InstallerExitCodes.PermissionDenied, "permissionDenied");
             }
             bool createdNew;
             using (Mutex helperMutex = new Mutex(true, HelperMutexName, out createdNew))
             {
                 if (!createdNew)
                 {
-                    return FinishBlocked(localization, parsedArguments.Silent, 20, "ambiguousIde");
+                    return FinishBlocked(localization, parsedArguments.Silent, InstallerExitCodes.AmbiguousIde, "ambiguousIde");
                 }
 
                 try
@@ -117,8 +117,8 @@ namespace Galrinor.Space.WindowsInstaller
                             parsedArguments.InstallDirectory,
                             parsedArguments.UninstallerPath,
                             manifest)
-                            ? 0
-                            : 21;
+                            ? InstallerExitCodes.Success
+                            : InstallerExitCodes.IdentityInvalid;
                     }
                     if (parsedArguments.RemoveApplicationUpdateDirectories)
                     {
@@ -128,12 +128,12 @@ namespace Galrinor.Space.WindowsInstaller
                             manifest,
                             parsedArguments.RemoveApplicationFiles,
                             parsedArguments.PreserveLauncher)
-                            ? 0
-                            : 24;
+                            ? InstallerExitCodes.Success
+                            : InstallerExitCodes.HealthCheckFailed;
                     }
                     if (!manifest.migrationEnabled)
                     {
-                        return FinishBlocked(localization, parsedArguments.Silent, 22, "artifactUnavailable");
+                        return FinishBlocked(localization, parsedArguments.Silent, InstallerExitCodes.ArtifactUnavailable, "artifactUnavailable");
                     }
                     if (parsedArguments.FinalizeGalrinorInstallation)
                     {
@@ -142,8 +142,8 @@ namespace Galrinor.Space.WindowsInstaller
                             parsedArguments.UninstallerPath,
                             parsedArguments.InstallScope.Value,
                             manifest)
-                            ? 0
-                            : 21;
+                            ? InstallerExitCodes.Success
+                            : InstallerExitCodes.IdentityInvalid;
                     }
                     if (parsedArguments.PrepareGalrinorUpgrade)
                     {
@@ -199,13 +199,13 @@ namespace Galrinor.Space.WindowsInstaller
                             return FinishBlocked(
                                 localization,
                                 parsedArguments.Silent,
-                                21,
+                                InstallerExitCodes.IdentityInvalid,
                                 recoveredScope == IdeInstallScope.System
                                     ? "replacementScopeMismatchSystem"
                                     : "replacementScopeMismatchUser");
                         }
                         LegacyReplacementRecoveryReport.Write(recoveredInstallDirectory);
-                        return 3;
+                        return InstallerExitCodes.ReplacementRecovered;
                     }
 
                     transaction.RecordStage("detecting", manifest, null, null, null);
@@ -235,8 +235,8 @@ namespace Galrinor.Space.WindowsInstaller
                     }
                     if (parsedArguments.Silent)
                     {
-                        transaction.RecordStage("blocked", manifest, result.Registration.Scope, 23, null);
-                        return 23;
+                        transaction.RecordStage("blocked", manifest, result.Registration.Scope, InstallerExitCodes.IdeInstallerFailed, null);
+                        return InstallerExitCodes.IdeInstallerFailed;
                     }
 
                     int status = MigrationUi.Run(localization, delegate(MigrationCallbacks callbacks)
@@ -252,11 +252,11 @@ namespace Galrinor.Space.WindowsInstaller
                         }
                         catch (Exception)
                         {
-                            transaction.RecordStage("blocked", manifest, result.Registration.Scope, 24, null);
+                            transaction.RecordStage("blocked", manifest, result.Registration.Scope, InstallerExitCodes.HealthCheckFailed, null);
                             throw;
                         }
                     });
-                    if (status == 0 || status == 1 || status == 10)
+                    if (status == InstallerExitCodes.Success || status == InstallerExitCodes.MigrationCompleted || status == InstallerExitCodes.Cancelled)
                     {
                         return status;
                     }
@@ -277,7 +277,7 @@ namespace Galrinor.Space.WindowsInstaller
                 }
                 catch (Exception)
                 {
-                    return FinishBlocked(localization, parsedArguments.Silent, 24, "unexpectedFailure");
+                    return FinishBlocked(localization, parsedArguments.Silent, InstallerExitCodes.HealthCheckFailed, "unexpectedFailure");
                 }
             }
         }
@@ -337,7 +337,7 @@ namespace Galrinor.Space.WindowsInstaller
                 currentState.State == IdeDetectionState.IdeReady)
             {
                 transaction.RecordStage("completed", manifest, null, null, null);
-                return new MigrationOperationResult(0, "completing");
+                return new MigrationOperationResult(InstallerExitCodes.Success, "completing");
             }
             if (currentState.State != IdeDetectionState.IdeMigrationRequired)
             {
@@ -363,14 +363,14 @@ namespace Galrinor.Space.WindowsInstaller
             IdeArtifactManifest artifact = manifest.ArtifactForScope(registration.Scope);
             if (artifact == null)
             {
-                return new MigrationOperationResult(27, "architectureUnsupported");
+                return new MigrationOperationResult(InstallerExitCodes.ArchitectureUnsupported, "architectureUnsupported");
             }
             if (!string.Equals(
                 artifact.expectedAppId,
                 registration.AppId,
                 StringComparison.OrdinalIgnoreCase))
             {
-                throw new InstallerFailureException(21, "identityInvalid");
+                throw new InstallerFailureException(InstallerExitCodes.IdentityInvalid, "identityInvalid");
             }
 
             string stageId = artifact.sha256.Substring(0, 12);
@@ -391,11 +391,11 @@ namespace Galrinor.Space.WindowsInstaller
                 !HasExpectedInstallerProductName(artifactPath))
             {
                 DeleteInvalidArtifact(artifactPath);
-                throw new InstallerFailureException(22, "artifactInvalid");
+                throw new InstallerFailureException(InstallerExitCodes.ArtifactUnavailable, "artifactInvalid");
             }
             if (callbacks.IsCancellationRequested())
             {
-                throw new InstallerFailureException(10, "cancelled");
+                throw new InstallerFailureException(InstallerExitCodes.Cancelled, "cancelled");
             }
 
             IdeRegistration expectedTargetRegistration = registration;
@@ -406,7 +406,7 @@ namespace Galrinor.Space.WindowsInstaller
             }
             if (!ConcurrentIdeInstallerCoordinator.IsSameMigrationTarget(expectedTargetRegistration, currentState.Registration))
             {
-                throw new InstallerFailureException(21, "identityInvalid");
+                throw new InstallerFailureException(InstallerExitCodes.IdentityInvalid, "identityInvalid");
             }
             registration = currentState.Registration;
             LegacyGalrinorRegistrationSnapshot existingGalrinorRegistration =
@@ -436,14 +436,14 @@ namespace Galrinor.Space.WindowsInstaller
                     "verifyingLegacyNameReleased",
                     manifest,
                     registration.Scope,
-                    25,
+                    InstallerExitCodes.LegacyNameOccupied,
                     stageId);
-                throw new InstallerFailureException(25, "legacyNameOccupied");
+                throw new InstallerFailureException(InstallerExitCodes.LegacyNameOccupied, "legacyNameOccupied");
             }
             if (finalState != IdeDetectionState.IdeReady)
             {
-                transaction.RecordStage("verifyingIdeTarget", manifest, registration.Scope, 24, stageId);
-                throw new InstallerFailureException(24, "healthCheckFailed");
+                transaction.RecordStage("verifyingIdeTarget", manifest, registration.Scope, InstallerExitCodes.HealthCheckFailed, stageId);
+                throw new InstallerFailureException(InstallerExitCodes.HealthCheckFailed, "healthCheckFailed");
             }
 
             callbacks.SetStatus("completing");
@@ -455,7 +455,7 @@ namespace Galrinor.Space.WindowsInstaller
                 stageId);
             existingGalrinorRegistration.RemoveUnchanged();
             transaction.RecordStage("completed", manifest, registration.Scope, null, stageId);
-            return new MigrationOperationResult(1, "completing");
+            return new MigrationOperationResult(InstallerExitCodes.MigrationCompleted, "completing");
         }
 
         internal static MigrationOperationResult ResultForDetectionState(IdeDetectionState state)
@@ -463,17 +463,17 @@ namespace Galrinor.Space.WindowsInstaller
             if (state == IdeDetectionState.AmbiguousIde ||
                 state == IdeDetectionState.ScopeConflict)
             {
-                return new MigrationOperationResult(20, "ambiguousIde");
+                return new MigrationOperationResult(InstallerExitCodes.AmbiguousIde, "ambiguousIde");
             }
             if (state == IdeDetectionState.ArchitectureUnsupported)
             {
-                return new MigrationOperationResult(27, "architectureUnsupported");
+                return new MigrationOperationResult(InstallerExitCodes.ArchitectureUnsupported, "architectureUnsupported");
             }
             if (state == IdeDetectionState.TargetOccupied)
             {
-                return new MigrationOperationResult(21, "targetOccupied");
+                return new MigrationOperationResult(InstallerExitCodes.IdentityInvalid, "targetOccupied");
             }
-            return new MigrationOperationResult(21, "identityInvalid");
+            return new MigrationOperationResult(InstallerExitCodes.IdentityInvalid, "identityInvalid");
         }
 
         private static int OfferReplacement(

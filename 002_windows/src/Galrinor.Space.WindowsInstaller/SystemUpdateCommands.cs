@@ -53,9 +53,9 @@ namespace Galrinor.Space.WindowsInstaller
             {
                 InstallerPerformanceMeasurement measurement =
                     InstallerPerformanceLog.Begin("system_update_handoff", "failure");
-                measurement.Complete("failure", 24,
+                measurement.Complete("failure", InstallerExitCodes.HealthCheckFailed,
                     InstallerPerformanceLog.ErrorCode(error));
-                return error is UnauthorizedAccessException ? 26 : 24;
+                return error is UnauthorizedAccessException ? InstallerExitCodes.PermissionDenied : InstallerExitCodes.HealthCheckFailed;
             }
         }
 
@@ -92,11 +92,11 @@ namespace Galrinor.Space.WindowsInstaller
             InstallerPerformanceMeasurement measurement =
                 InstallerPerformanceLog.Begin("system_application_process_convergence", "nsis");
             int result = ApplicationProcessManager.ConvergeSystemUpdate(directory);
-            int code = result == 0 ? 0
-                : result == 2 ? 21
-                : result == 3 ? 41
-                : result == 4 ? 42
-                : 40;
+            int code = result == 0 ? InstallerExitCodes.Success
+                : result == 2 ? InstallerExitCodes.IdentityInvalid
+                : result == 3 ? InstallerExitCodes.SystemConnectorRestarting
+                : result == 4 ? InstallerExitCodes.SystemOtherSession
+                : InstallerExitCodes.SystemProcessTimeout;
             measurement.Complete(code == 0 ? "success" : "failure", code);
             return code;
         }
@@ -105,7 +105,7 @@ namespace Galrinor.Space.WindowsInstaller
             string mode, InstallerManifest manifest)
         {
             if (Get(transaction, "systemNsisResult") != null)
-                return Get(transaction, "systemNsisResult") == "repair-required" ? 24 : 0;
+                return Get(transaction, "systemNsisResult") == "repair-required" ? InstallerExitCodes.HealthCheckFailed : InstallerExitCodes.Success;
             bool installed = mode == "installed" && ValidateInstallation(directory, manifest) &&
                 System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(directory, "Galrinor CN.exe")).FileVersion.Trim() == manifest.installerVersion;
             bool rolledBack = mode != "installed" && (Get(transaction, "systemMutationStarted") == "0" ||
@@ -124,7 +124,7 @@ namespace Galrinor.Space.WindowsInstaller
             KeyValueFile.WriteAtomically(contextPath, completion);
             InstallerPerformanceMeasurement measurement = InstallerPerformanceLog.Begin("system_update_result", result);
             measurement.Complete(result == "installed" ? "success" : "failure");
-            return result == "repair-required" ? 24 : 0;
+            return result == "repair-required" ? InstallerExitCodes.HealthCheckFailed : InstallerExitCodes.Success;
         }
 
         private static bool RefreshLauncher(string directory, InstallerManifest manifest)

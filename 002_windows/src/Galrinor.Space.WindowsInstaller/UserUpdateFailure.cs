@@ -44,9 +44,9 @@ namespace Galrinor.Space.WindowsInstaller
             catch (Exception error)
             {
                 InstallerPerformanceMeasurement measurement = InstallerPerformanceLog.Begin("user_update_failure", "failed");
-                measurement.Complete("failure", 24,
+                measurement.Complete("failure", InstallerExitCodes.HealthCheckFailed,
                     InstallerPerformanceLog.ErrorCode(error));
-                return 24;
+                return InstallerExitCodes.HealthCheckFailed;
             }
         }
 

@@ -83,8 +83,8 @@ namespace Galrinor.Space.WindowsInstaller
             catch (Exception error)
             {
                 InstallerPerformanceLog.Begin("user_update_state", "failed")
-                    .Complete("failure", 24, InstallerPerformanceLog.ErrorCode(error));
-                return 24;
+                    .Complete("failure", InstallerExitCodes.HealthCheckFailed, InstallerPerformanceLog.ErrorCode(error));
+                return InstallerExitCodes.HealthCheckFailed;
             }
         }
 
