@@ -28,8 +28,6 @@ namespace Galrinor.Space.WindowsInstaller
         private readonly InstallerManifest manifest;
         private readonly InstallerTransaction transaction;
         private readonly string statePath;
-        private static Func<string, Func<bool>, int> backupDeleteProbe;
-        private static Func<string, bool> orphanReclaimProbe;
 
         public LegacyReplacementTransaction(
             InstallerManifest installerManifest,

@@ -193,7 +193,7 @@ namespace Galrinor.Space.WindowsInstaller
 
         public static long ErrorCode(Exception error)
         {
-            return error == null ? 0L : (long)Marshal.GetHRForException(error);
+            return error == null ? 0L : Marshal.GetHRForException(error);
         }
 
         internal static string ResolveRootDirectory()
